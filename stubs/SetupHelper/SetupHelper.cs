@@ -239,8 +239,9 @@ namespace SetupHelper {
 
         private static void CheckUpdates() {
             var release = Release();
-            var check = new Dictionary<string, object> { {"event", "release_check"}, {"status", Newer(release) ? "available" : "current"} };
-            if (Newer(release)) { check["latest_version"] = release["version"]; check["release_url"] = release["url"]; }
+            bool newer = Newer(release);
+            var check = new Dictionary<string, object> { {"event", "release_check"}, {"status", newer ? "available" : "current"} };
+            if (newer) { check["latest_version"] = release["version"]; check["release_url"] = release["url"]; }
             Write(check);
         }
 
@@ -316,16 +317,17 @@ namespace SetupHelper {
         private static void Finish(string message) {
             bool installed = Flag("installed");
             string problem = installed ? Problem() : null;
+            bool update = UpdateAvailable();
             var status = new Dictionary<string, object>(record);
             status["event"] = "status";
             status["installed"] = installed;
-            status["update_available"] = UpdateAvailable();
-            status["ready"] = installed && problem == null && !UpdateAvailable();
+            status["update_available"] = update;
+            status["ready"] = installed && problem == null && !update;
             status["language"] = Text("language") ?? "en";
             status["diagnostic_logging"] = File.Exists(Path.Combine(installRoot, ".diagnostic-logging"));
             status["diagnostics_dir"] = Path.Combine(installRoot, "logs");
             status["message"] = message ?? (!installed ? "Select Game to use your Xbox ISO directly, import it once, or reuse an existing installation."
-                : problem ?? (!UpdateAvailable() ? "Ready to play. Use Verify Files for a full check."
+                : problem ?? (!update ? "Ready to play. Use Verify Files for a full check."
                 : Text("source_mode") == "iso" ? "Update available. Your retained ISO, prepared game data, saves and add-ons will be reused."
                 : "Update available. Choose Update Game; your installed data, saves and add-ons will be reused without the ISO."));
             Write(status);
