@@ -150,8 +150,7 @@ namespace SetupHelper {
             }
             if (found == null || !Equals(Value(found, "installed"), true)) throw new Failure("Choose the previous Darkwatch folder or its GameData folder.");
             if (directory != null) found["install_dir"] = directory;
-            object adopted;
-            if (!found.TryGetValue("install_dir", out adopted) || !Directory.Exists(Convert.ToString(adopted)))
+            if (!Directory.Exists(Value(found, "install_dir") as string ?? ""))
                 throw new Failure("The selected installation is incomplete. Keep its saves and repair it from your disc.");
             Progress("Verifying the selected installation", 50);
             record = found;
@@ -160,10 +159,8 @@ namespace SetupHelper {
         }
 
         private static string Update() {
-            if (!Flag("installed")) throw new Failure(NotInstalled);
+            RequireInstalled();
             if (Number("content_version") >= ContentVersion) throw new Failure("This installation is already up to date.");
-            string problem = Problem();
-            if (problem != null) throw new Failure(problem);
             Progress("Checking installed game data for update", 20);
             Progress("Preparing update from installed game data", 50);
             Progress("Applying update; saves and add-ons stay in place", 80);
@@ -305,10 +302,14 @@ namespace SetupHelper {
 
         private static bool UpdateAvailable() { return Flag("installed") && Number("content_version") < ContentVersion; }
 
-        private static void RequireReady() {
+        private static void RequireInstalled() {
             if (!Flag("installed")) throw new Failure(NotInstalled);
             string problem = Problem();
             if (problem != null) throw new Failure(problem);
+        }
+
+        private static void RequireReady() {
+            RequireInstalled();
             if (UpdateAvailable()) throw new Failure("This installation needs the character content update. Choose Update Game in the launcher.");
         }
 
