@@ -25,7 +25,7 @@ namespace DarkwatchDarkerEdition {
     public sealed class Launcher {
         public const string DiscImageFilter = "Xbox disc images (*.iso;*.xiso)|*.iso;*.xiso";
         public const string TexturePackFilter = "Darker Edition HD texture pack (*.zip;*.zip.001)|*.zip;*.zip.001";
-        public const string SpanishPackFilter = "PS2 Darkwatch disc image (*.iso)|*.iso";
+        public const string Ps2DiscImageFilter = "PS2 Darkwatch disc image (*.iso)|*.iso";
 
         static internal string Localize(string message, string selectedLanguage) {
             // Only Spanish has translations here. Every other language, and a null or empty
@@ -293,7 +293,7 @@ namespace DarkwatchDarkerEdition {
                 item.Click += async delegate {
                     var dialog = new Microsoft.Win32.OpenFileDialog {
                         Title = Copy("Select your PS2 Darkwatch ISO (SLES-53564)", "Selecciona tu ISO de Darkwatch para PS2 (SLES-53564)") + " — " + languageName,
-                        Filter = SpanishPackFilter,
+                        Filter = Ps2DiscImageFilter,
                         CheckFileExists = true, Multiselect = false
                     };
                     if (dialog.ShowDialog(window) == true) await Run(action, dialog.FileName);
