@@ -817,13 +817,10 @@ namespace DarkwatchDarkerEdition {
                             // "release_ready". Exit code 0 without that event is still treated as
                             // a failure further down.
                             if (action == "--download-update" && item.TryGetValue("event", out candidateEvent) && object.Equals(candidateEvent, "release_ready")) releasePrepared = true;
-                            var snapshot = item;
                             // This work runs on a pool thread, but ApplyState touches WPF
                             // controls, so it is marshalled to the UI thread. Invoke waits for it
-                            // to finish, so events are applied in the order they arrive. Each line
-                            // gets its own local copy of the dictionary, so the delegate never
-                            // sees a later line.
-                            window.Dispatcher.Invoke(new Action(delegate { ApplyState(snapshot); }));
+                            // to finish, so events are applied in the order they arrive.
+                            window.Dispatcher.Invoke(() => ApplyState(item));
                         }
                         process.WaitForExit();
                         errorText = stderr.Result;
