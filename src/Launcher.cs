@@ -660,8 +660,7 @@ namespace DarkwatchDarkerEdition {
             // freshStatus is true only for a status event that explicitly says installed is false.
             // Startup uses it to decide whether to look for an ISO in assets.
             if (item.TryGetValue("event", out eventName) && object.Equals(eventName, "status")) {
-                object wasInstalled;
-                freshStatus = item.TryGetValue("installed", out wasInstalled) && object.Equals(wasInstalled, false);
+                freshStatus = item.TryGetValue("installed", out value) && object.Equals(value, false);
             }
             if (item.TryGetValue("installed", out value)) installed = Convert.ToBoolean(value);
             if (item.TryGetValue("skip_intro", out value)) skipIntro = Convert.ToBoolean(value);
@@ -696,9 +695,7 @@ namespace DarkwatchDarkerEdition {
             Get<TextBlock>("StateTitle").Text = ready ? Copy("THE NIGHT AWAITS", "LA NOCHE TE ESPERA") : (installed ? Copy("PREPARE YOUR HUNT", "PREPARA TU CACERÍA") : Copy("PREPARE YOUR HUNT", "PREPARA TU CACERÍA"));
             Get<TextBlock>("StateDescription").Text = ready ? (sourceMode == "iso" ? Copy("Ready to play from your ISO. Keep it in place for future launches.", "Listo para jugar desde tu ISO. Consérvala en su ubicación para iniciar el juego.") : Copy("Your copy is ready. Enter the hunt.", "Tu copia está lista. Empieza la cacería.")) :
                 (installed && updateAvailable ? Copy("Update your installed copy for this release. Your game files, saves and settings stay in the same location.", "Actualiza tu copia instalada para esta versión. Tus archivos, partidas y ajustes permanecen en la misma ubicación.") : (installed ? Copy("Your installation needs attention. Verify files in Manage, or select your Xbox ISO again.", "Tu instalación requiere atención. Verifica los archivos en Administrar o selecciona de nuevo tu ISO de Xbox.") : Copy("Put your Xbox ISO in assets and restart, or choose Select Game.", "Pon tu ISO de Xbox en assets y reinicia, o elige Seleccionar juego.")));
-            object statusEvent;
-            item.TryGetValue("event", out statusEvent);
-            if (object.Equals(statusEvent, "shader_prepare")) {
+            if (object.Equals(eventName, "shader_prepare")) {
                 Get<TextBlock>("StateTitle").Text = Copy("PREPARING SHADERS", "PREPARANDO SHADERS");
                 Get<TextBlock>("StateDescription").Text = Copy("Preparing Darkwatch’s graphics before the hunt. This only runs when shaders need preparation. Prepared shaders are reused on later launches.", "Preparando los gráficos de Darkwatch antes de la cacería. Solo se realiza cuando es necesario. Los shaders preparados se reutilizan en las siguientes partidas.");
             } else if (cancelPreparation != null) {
@@ -707,7 +704,7 @@ namespace DarkwatchDarkerEdition {
             }
             // Once cancellation is requested, later progress messages do not replace the
             // "Canceling" notice.
-            if (cancelRequested && item.TryGetValue("event", out statusEvent) && (object.Equals(statusEvent, "progress") || object.Equals(statusEvent, "shader_prepare"))) Get<TextBlock>("StatusText").Text = Copy("Canceling safely…", "Cancelando de forma segura…");
+            if (cancelRequested && (object.Equals(eventName, "progress") || object.Equals(eventName, "shader_prepare"))) Get<TextBlock>("StatusText").Text = Copy("Canceling safely…", "Cancelando de forma segura…");
             SetButtons();
         }
 
